@@ -8,6 +8,30 @@ using HarmonyLib;
 
 namespace RunicBow
 {
+    [BepInPlugin(GUID, NAME, VERSION)]
+    public class RunicBowPlugin : BaseUnityPlugin
+    {
+        public const string GUID = "runicbow.runicbow";
+        public const string NAME = "Runic Bow";
+        public const string VERSION = "1.0.0";
+
+        public static RunicBowPlugin Instance;
+        public static ManualLogSource Log;
+        public static Harmony harmony;
+
+        internal void Awake()
+        {
+            Instance = this;
+            Log = Logger;
+            harmony = new Harmony(GUID);
+            harmony.PatchAll();
+
+            SideLoader.SL.BeforePacksLoaded += RunicBowManager.BeforePacksLoaded;
+            SideLoader.SL.OnPacksLoaded += RunicBowManager.OnPacksLoaded;
+            SideLoader.SL.OnGameplayResumed += RunicBowManager.OnGameplayResumed;
+        }
+    }
+
     [HarmonyPatch(typeof(Item), "Start")]
     public class Item_Start_NameSync
     {
