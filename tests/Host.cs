@@ -33,6 +33,10 @@ namespace RunicBow.Tests
 
         public static Character Character(bool localPlayer = true, float mana = 100f)
         {
+            foreach (Character other in CharacterManager.Instance.Characters.Values)
+            {
+                other.IsLocalPlayer &= !localPlayer;
+            }
             var character = new GameObject("Character").AddComponent<Character>();
             character.Name = "Character";
             character.IsLocalPlayer = localPlayer;

@@ -1,0 +1,152 @@
+using Xunit;
+
+namespace RunicBow.Tests
+{
+    public class ArrowTests
+    {
+        public ArrowTests()
+        {
+            Host.Load();
+        }
+
+        [Fact]
+        public void ArrowKeptInTheQuiver_OtherAmmunitionOrAnUnequipIsUndoneOnTheNextFrames()
+        {
+            Character player = Host.Character();
+            Item bow = Host.Give(player, RunicBowManager.RunicBowID);
+            Item arrow = Host.Give(player, RunicBowManager.RunicArrowID);
+            Item other = Host.Give(player, 5200001);
+            Host.Step(0.1f);
+            Assert.Same(arrow, player.Inventory.GetEquippedAmmunition());
+            Assert.Contains(other, player.Inventory.Pouch.Items);
+
+            player.Inventory.Equipment.UnequipItem((Equipment)arrow, false, player.Inventory.Pouch);
+            Host.Step(0.1f);
+            Assert.Same(arrow, player.Inventory.GetEquippedAmmunition());
+
+            player.Inventory.Equipment.UnequipItem((Equipment)arrow, false, player.Inventory.Pouch);
+            player.Inventory.Equipment.UnequipItem((Equipment)bow, false, player.Inventory.Pouch);
+            player.Inventory.Equipment.EquipItem((Equipment)bow, false);
+            Host.Step(0.1f);
+            Assert.Same(arrow, player.Inventory.GetEquippedAmmunition());
+        }
+
+        [Fact]
+        public void ArrowKeptInTheQuiver_WithNoRunicArrowOtherAmmunitionGoesToThePouchNothingForOthers()
+        {
+            Character player = Host.Character();
+            Host.Give(player, RunicBowManager.RunicBowID);
+            Item other = Host.Give(player, 5200001);
+            Host.Step(0.3f);
+            Assert.Same(other, player.Inventory.GetEquippedAmmunition());
+            Host.Step(0.3f);
+            Assert.Null(player.Inventory.GetEquippedAmmunition());
+            Assert.Contains(other, player.Inventory.Pouch.Items);
+
+            Character remote = Host.Character(false);
+            Host.Give(remote, RunicBowManager.RunicBowID);
+            Host.Give(remote, RunicBowManager.RunicArrowID, false);
+            Character bowless = Host.Character();
+            Host.Give(bowless, RunicBowManager.RunicArrowID, false);
+            Item remoteOther = Host.Give(remote, 5200001);
+            Item bowlessOther = Host.Give(bowless, 5200001);
+            Host.Step(0.6f);
+            Assert.Same(remoteOther, remote.Inventory.GetEquippedAmmunition());
+            Assert.Same(bowlessOther, bowless.Inventory.GetEquippedAmmunition());
+        }
+
+        [Fact]
+        public void SilentArrowSwaps_EquipAndUnequipSoundsOnlyForOtherEquipment()
+        {
+            Character player = Host.Character();
+            Host.Give(player, RunicBowManager.RunicArrowID);
+            Item other = Host.Give(player, 5200001);
+            player.Inventory.Equipment.UnequipItem((Equipment)other, false, player.Inventory.Pouch);
+            Assert.Equal(new[] { "equip 5200001", "unequip 5200001" }, player.Inventory.PlayedSounds);
+        }
+
+        [Fact]
+        public void ArrowCleanup_FormerOwnersArrowsGoWhenTheBowChangesOwnerOrIsDestroyed()
+        {
+            Character player = Host.Character();
+            Item bow = Host.Give(player, RunicBowManager.RunicBowID);
+            Item equipped = Host.Give(player, RunicBowManager.RunicArrowID);
+            Item owned = Host.Give(player, RunicBowManager.RunicArrowID, false);
+            Character taker = Host.Character(false);
+            taker.Inventory.TakeItem(bow, true);
+            Assert.False(player.Inventory.OwnsItem(RunicBowManager.RunicArrowID));
+            Assert.DoesNotContain(equipped.UID, ItemManager.Instance.WorldItems.Keys);
+            Assert.DoesNotContain(owned.UID, ItemManager.Instance.WorldItems.Keys);
+
+            Host.Give(taker, RunicBowManager.RunicArrowID, false);
+            ItemManager.Instance.DestroyItem(bow.UID);
+            Assert.True(taker.Inventory.OwnsItem(RunicBowManager.RunicArrowID));
+            Host.Step(0.02f);
+            Assert.False(taker.Inventory.OwnsItem(RunicBowManager.RunicArrowID));
+        }
+
+        [Fact]
+        public void ArrowCleanup_KeptOnANonMasterClientOrWhileTheOwnerStillOwnsARunicBow()
+        {
+            Character player = Host.Character();
+            Item bow = Host.Give(player, RunicBowManager.RunicBowID);
+            Host.Give(player, RunicBowManager.RunicBowID, false);
+            Host.Give(player, RunicBowManager.RunicArrowID, false);
+            Host.Character(false).Inventory.TakeItem(bow, true);
+            Assert.True(player.Inventory.OwnsItem(RunicBowManager.RunicArrowID));
+
+            Character other = Host.Character();
+            Item otherBow = Host.Give(other, RunicBowManager.RunicBowID);
+            Host.Give(other, RunicBowManager.RunicArrowID, false);
+            PhotonNetwork.isMasterClient = false;
+            try
+            {
+                ItemManager.Instance.DestroyItem(otherBow.UID);
+                Host.Step(0.02f);
+            }
+            finally
+            {
+                PhotonNetwork.isMasterClient = true;
+            }
+            Assert.True(other.Inventory.OwnsItem(RunicBowManager.RunicArrowID));
+        }
+
+        [Fact]
+        public void NpcRunicArrows_KeptOutOfAnNpcPouchAndDestroyedOnTheMasterOnly()
+        {
+            Character npc = Host.Character(false);
+            npc.OwnerPlayerSys = null;
+            Item arrow = ItemManager.Instance.GenerateItemNetwork(RunicBowManager.RunicArrowID);
+            string output = Host.Output(() => npc.Inventory.TakeItemToPouch(arrow));
+            Assert.Empty(npc.Inventory.Pouch.Items);
+            Assert.DoesNotContain(arrow.UID, ItemManager.Instance.WorldItems.Keys);
+            Assert.Contains("[Runic Bow] (1/3) kept a Runic Arrow out of Character's pouch", output);
+
+            PhotonNetwork.isMasterClient = false;
+            try
+            {
+                arrow = ItemManager.Instance.GenerateItemNetwork(RunicBowManager.RunicArrowID);
+                npc.Inventory.TakeItemToPouch(arrow);
+            }
+            finally
+            {
+                PhotonNetwork.isMasterClient = true;
+            }
+            Assert.Empty(npc.Inventory.Pouch.Items);
+            Assert.Contains(arrow.UID, ItemManager.Instance.WorldItems.Keys);
+
+            output = Host.Output(() =>
+            {
+                npc.Inventory.TakeItemToPouch(ItemManager.Instance.GenerateItemNetwork(RunicBowManager.RunicArrowID));
+                npc.Inventory.TakeItemToPouch(ItemManager.Instance.GenerateItemNetwork(RunicBowManager.RunicArrowID));
+            });
+            Assert.Single(output.Split('\n'), l => l.Contains("kept a Runic Arrow"));
+
+            Host.Give(npc, 5200001, false);
+            Assert.Single(npc.Inventory.Pouch.Items);
+            Character player = Host.Character();
+            Host.Give(player, RunicBowManager.RunicArrowID, false);
+            Assert.Single(player.Inventory.Pouch.Items);
+        }
+    }
+}
