@@ -1,4 +1,5 @@
 using Xunit;
+using static RunicBow.RunicBowManager;
 
 namespace RunicBow.Tests
 {
@@ -13,8 +14,8 @@ namespace RunicBow.Tests
         public void ArrowKeptInTheQuiver_OtherAmmunitionOrAnUnequipIsUndoneOnTheNextFrames()
         {
             Character player = Host.Character();
-            Item bow = Host.Give(player, RunicBowManager.RunicBowID);
-            Item arrow = Host.Give(player, RunicBowManager.RunicArrowID);
+            Item bow = Host.Give(player, RunicBowID);
+            Item arrow = Host.Give(player, RunicArrowID);
             Item other = Host.Give(player, 5200001);
             Host.Step(0.1f);
             Assert.Same(arrow, player.Inventory.GetEquippedAmmunition());
@@ -35,7 +36,7 @@ namespace RunicBow.Tests
         public void ArrowKeptInTheQuiver_WithNoRunicArrowOtherAmmunitionGoesToThePouchNothingForOthers()
         {
             Character player = Host.Character();
-            Host.Give(player, RunicBowManager.RunicBowID);
+            Host.Give(player, RunicBowID);
             Item other = Host.Give(player, 5200001);
             Host.Step(0.3f);
             Assert.Same(other, player.Inventory.GetEquippedAmmunition());
@@ -44,10 +45,10 @@ namespace RunicBow.Tests
             Assert.Contains(other, player.Inventory.Pouch.Items);
 
             Character remote = Host.Character(false);
-            Host.Give(remote, RunicBowManager.RunicBowID);
-            Host.Give(remote, RunicBowManager.RunicArrowID, false);
+            Host.Give(remote, RunicBowID);
+            Host.Give(remote, RunicArrowID, false);
             Character bowless = Host.Character();
-            Host.Give(bowless, RunicBowManager.RunicArrowID, false);
+            Host.Give(bowless, RunicArrowID, false);
             Item remoteOther = Host.Give(remote, 5200001);
             Item bowlessOther = Host.Give(bowless, 5200001);
             Host.Step(0.6f);
@@ -59,7 +60,7 @@ namespace RunicBow.Tests
         public void SilentArrowSwaps_EquipAndUnequipSoundsOnlyForOtherEquipment()
         {
             Character player = Host.Character();
-            Host.Give(player, RunicBowManager.RunicArrowID);
+            Host.Give(player, RunicArrowID);
             Item other = Host.Give(player, 5200001);
             player.Inventory.Equipment.UnequipItem((Equipment)other, false, player.Inventory.Pouch);
             Assert.Equal(new[] { "equip 5200001", "unequip 5200001" }, player.Inventory.PlayedSounds);
@@ -69,35 +70,35 @@ namespace RunicBow.Tests
         public void ArrowCleanup_FormerOwnersArrowsGoWhenTheBowChangesOwnerOrIsDestroyed()
         {
             Character player = Host.Character();
-            Item bow = Host.Give(player, RunicBowManager.RunicBowID);
-            Item equipped = Host.Give(player, RunicBowManager.RunicArrowID);
-            Item owned = Host.Give(player, RunicBowManager.RunicArrowID, false);
+            Item bow = Host.Give(player, RunicBowID);
+            Item equipped = Host.Give(player, RunicArrowID);
+            Item owned = Host.Give(player, RunicArrowID, false);
             Character taker = Host.Character(false);
             taker.Inventory.TakeItem(bow, true);
-            Assert.False(player.Inventory.OwnsItem(RunicBowManager.RunicArrowID));
-            Assert.DoesNotContain(equipped.UID, ItemManager.Instance.WorldItems.Keys);
-            Assert.DoesNotContain(owned.UID, ItemManager.Instance.WorldItems.Keys);
+            Assert.False(player.Inventory.OwnsItem(RunicArrowID));
+            Assert.False(Host.InWorld(equipped));
+            Assert.False(Host.InWorld(owned));
 
-            Host.Give(taker, RunicBowManager.RunicArrowID, false);
+            Host.Give(taker, RunicArrowID, false);
             ItemManager.Instance.DestroyItem(bow.UID);
-            Assert.True(taker.Inventory.OwnsItem(RunicBowManager.RunicArrowID));
+            Assert.True(taker.Inventory.OwnsItem(RunicArrowID));
             Host.Step(0.02f);
-            Assert.False(taker.Inventory.OwnsItem(RunicBowManager.RunicArrowID));
+            Assert.False(taker.Inventory.OwnsItem(RunicArrowID));
         }
 
         [Fact]
         public void ArrowCleanup_KeptOnANonMasterClientOrWhileTheOwnerStillOwnsARunicBow()
         {
             Character player = Host.Character();
-            Item bow = Host.Give(player, RunicBowManager.RunicBowID);
-            Host.Give(player, RunicBowManager.RunicBowID, false);
-            Host.Give(player, RunicBowManager.RunicArrowID, false);
+            Item bow = Host.Give(player, RunicBowID);
+            Host.Give(player, RunicBowID, false);
+            Host.Give(player, RunicArrowID, false);
             Host.Character(false).Inventory.TakeItem(bow, true);
-            Assert.True(player.Inventory.OwnsItem(RunicBowManager.RunicArrowID));
+            Assert.True(player.Inventory.OwnsItem(RunicArrowID));
 
             Character other = Host.Character();
-            Item otherBow = Host.Give(other, RunicBowManager.RunicBowID);
-            Host.Give(other, RunicBowManager.RunicArrowID, false);
+            Item otherBow = Host.Give(other, RunicBowID);
+            Host.Give(other, RunicArrowID, false);
             PhotonNetwork.isMasterClient = false;
             try
             {
@@ -108,7 +109,7 @@ namespace RunicBow.Tests
             {
                 PhotonNetwork.isMasterClient = true;
             }
-            Assert.True(other.Inventory.OwnsItem(RunicBowManager.RunicArrowID));
+            Assert.True(other.Inventory.OwnsItem(RunicArrowID));
         }
 
         [Fact]
@@ -116,16 +117,16 @@ namespace RunicBow.Tests
         {
             Character npc = Host.Character(false);
             npc.OwnerPlayerSys = null;
-            Item arrow = ItemManager.Instance.GenerateItemNetwork(RunicBowManager.RunicArrowID);
+            Item arrow = Host.Generate(RunicArrowID);
             string output = Host.Output(() => npc.Inventory.TakeItemToPouch(arrow));
             Assert.Empty(npc.Inventory.Pouch.Items);
-            Assert.DoesNotContain(arrow.UID, ItemManager.Instance.WorldItems.Keys);
+            Assert.False(Host.InWorld(arrow));
             Assert.Contains("[Runic Bow] (1/3) kept a Runic Arrow out of Character's pouch", output);
 
             PhotonNetwork.isMasterClient = false;
             try
             {
-                arrow = ItemManager.Instance.GenerateItemNetwork(RunicBowManager.RunicArrowID);
+                arrow = Host.Generate(RunicArrowID);
                 npc.Inventory.TakeItemToPouch(arrow);
             }
             finally
@@ -133,19 +134,19 @@ namespace RunicBow.Tests
                 PhotonNetwork.isMasterClient = true;
             }
             Assert.Empty(npc.Inventory.Pouch.Items);
-            Assert.Contains(arrow.UID, ItemManager.Instance.WorldItems.Keys);
+            Assert.True(Host.InWorld(arrow));
 
             output = Host.Output(() =>
             {
-                npc.Inventory.TakeItemToPouch(ItemManager.Instance.GenerateItemNetwork(RunicBowManager.RunicArrowID));
-                npc.Inventory.TakeItemToPouch(ItemManager.Instance.GenerateItemNetwork(RunicBowManager.RunicArrowID));
+                npc.Inventory.TakeItemToPouch(Host.Generate(RunicArrowID));
+                npc.Inventory.TakeItemToPouch(Host.Generate(RunicArrowID));
             });
             Assert.Single(output.Split('\n'), l => l.Contains("kept a Runic Arrow"));
 
             Host.Give(npc, 5200001, false);
             Assert.Single(npc.Inventory.Pouch.Items);
             Character player = Host.Character();
-            Host.Give(player, RunicBowManager.RunicArrowID, false);
+            Host.Give(player, RunicArrowID, false);
             Assert.Single(player.Inventory.Pouch.Items);
         }
     }

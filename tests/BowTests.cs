@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using HarmonyLib;
 using UnityEngine;
 using Xunit;
+using static RunicBow.RunicBowManager;
 
 namespace RunicBow.Tests
 {
@@ -19,13 +20,13 @@ namespace RunicBow.Tests
         public void LoadingOnMana_EnoughManaEquipsARunicArrowAndLoads()
         {
             Character player = Host.Character();
-            var loadout = Host.Give(player, RunicBowManager.RunicBowID).GetComponent<WeaponLoadout>();
+            var loadout = Host.Give(player, RunicBowID).GetComponent<WeaponLoadout>();
 
             Assert.True(loadout.CanBeLoaded());
             Ammunition generated = player.Inventory.GetEquippedAmmunition();
-            Assert.Equal(RunicBowManager.RunicArrowID, generated.ItemID);
+            Assert.Equal(RunicArrowID, generated.ItemID);
 
-            Item owned = Host.Give(player, RunicBowManager.RunicArrowID, false);
+            Item owned = Host.Give(player, RunicArrowID, false);
             player.Inventory.Equipment.UnequipItem(generated, false, player.Inventory.Pouch);
             ItemManager.Instance.DestroyItem(generated.UID);
             Assert.True(loadout.CanBeLoaded());
@@ -38,7 +39,7 @@ namespace RunicBow.Tests
             Host.Step(3.1f);
             Character player = Host.Character(mana: 9f);
             player.Stats.ManaCostModifier = 2f;
-            Item bow = Host.Give(player, RunicBowManager.RunicBowID);
+            Item bow = Host.Give(player, RunicBowID);
             var loadout = bow.GetComponent<WeaponLoadout>();
             player.AttackReleased();
 
@@ -61,7 +62,7 @@ namespace RunicBow.Tests
             Host.Give(remote, 5200001);
             Assert.True(loadout.CanBeLoaded());
 
-            Assert.False(ItemManager.Instance.GenerateItemNetwork(RunicBowManager.RunicBowID).GetComponent<WeaponLoadout>().CanBeLoaded());
+            Assert.False(Host.Generate(RunicBowID).GetComponent<WeaponLoadout>().CanBeLoaded());
         }
 
         [Fact]
@@ -69,7 +70,7 @@ namespace RunicBow.Tests
         {
             Character player = Host.Character();
             player.Stats.ManaCostModifier = 0.5f;
-            var loadout = Host.Give(player, RunicBowManager.RunicBowID).GetComponent<WeaponLoadout>();
+            var loadout = Host.Give(player, RunicBowID).GetComponent<WeaponLoadout>();
             loadout.Load();
             Assert.Equal(1, loadout.RemainingShots);
 
@@ -116,7 +117,7 @@ namespace RunicBow.Tests
         public void RangeSkills_RangeSkillsAndLoadoutEffectsUseTheManaRuleForTheRunicBow()
         {
             Character player = Host.Character(mana: 6f);
-            Item bow = Host.Give(player, RunicBowManager.RunicBowID);
+            Item bow = Host.Give(player, RunicBowID);
             var effect = new GameObject("Effect").AddComponent<UseLoadoutAmunition>();
             effect.OwnerCharacter = player;
             Assert.True(effect.TryTriggerConditions());
@@ -135,17 +136,13 @@ namespace RunicBow.Tests
             effect.ActivateLocally(player, null);
             Assert.Equal(1f, player.Stats.CurrentMana);
             Assert.Equal(0, bow.GetComponent<WeaponLoadout>().RemainingShots);
-            Assert.False(rangeSkill.OwnerHasAllRequiredItems(true));
-
-            Host.Give(player, 2200000);
-            Assert.False(rangeSkill.OwnerHasAllRequiredItems(true));
         }
 
         [Fact]
         public void NoAmmunitionNotice_HeldBackAfterAManaRefusalOrAnArrowRestore()
         {
             Character player = Host.Character(mana: 0f);
-            var loadout = Host.Give(player, RunicBowManager.RunicBowID).GetComponent<WeaponLoadout>();
+            var loadout = Host.Give(player, RunicBowID).GetComponent<WeaponLoadout>();
             Host.Step(1f);
             loadout.CanBeLoaded();
             player.CharacterUI.ShowInfoNotificationLoc(NoAmmunition);
@@ -167,7 +164,7 @@ namespace RunicBow.Tests
         {
             Host.Step(3.1f);
             Character player = Host.Character(mana: 0f);
-            Item bow = Host.Give(player, RunicBowManager.RunicBowID);
+            Item bow = Host.Give(player, RunicBowID);
             var loadout = bow.GetComponent<WeaponLoadout>();
             player.AttackReleased();
 

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using HarmonyLib;
 using UnityEngine;
 using Xunit;
+using static RunicBow.RunicBowManager;
 
 namespace RunicBow.Tests
 {
@@ -16,7 +17,7 @@ namespace RunicBow.Tests
         public void BowDrawResets_StatsUpdateClearsAnUnstartedDrawAndABentRunicBowWithoutAQuiverItemIsReleased()
         {
             Character player = Host.Character();
-            var bow = (ProjectileWeapon)Host.Give(player, RunicBowManager.RunicBowID);
+            var bow = (ProjectileWeapon)Host.Give(player, RunicBowID);
             var charger = bow.GetComponent<WeaponCharger>();
             Traverse charging = Traverse.Create(player).Field("m_currentlyChargingAttack");
             Traverse drawn = Traverse.Create(player).Field("m_bowDrawn");
@@ -30,7 +31,7 @@ namespace RunicBow.Tests
             Assert.False((bool)charging.GetValue());
             Assert.False((bool)drawn.GetValue());
 
-            Host.Give(player, RunicBowManager.RunicArrowID);
+            Host.Give(player, RunicArrowID);
             charger.ChargeStarted = true;
             bow.UpdateProcessing();
             Assert.True(Traverse.Create(bow).Field<bool>("m_fullyBent").Value);
@@ -48,7 +49,7 @@ namespace RunicBow.Tests
             var projectile = new GameObject("Projectile").AddComponent<ProjectileItem>();
             var raycast = projectile.gameObject.AddComponent<RaycastProjectile>();
             projectile.gameObject.SetActive(false);
-            var loadout = ItemManager.Instance.GenerateItemNetwork(2200000).GetComponent<WeaponLoadoutItem>();
+            var loadout = Host.Generate(2200000).GetComponent<WeaponLoadoutItem>();
             loadout.ShootItemFromLoadout(projectile);
             Assert.True(projectile.gameObject.activeSelf);
 
@@ -69,11 +70,11 @@ namespace RunicBow.Tests
             var items = new List<Item>();
             for (int i = 0; i < 6; i++)
             {
-                Item item = ItemManager.Instance.GenerateItemNetwork(RunicBowManager.RunicBowID);
+                Item item = Host.Generate(RunicBowID);
                 item.name = item.ItemID + "_RunicBow_" + item.UID.Substring(0, 10);
                 items.Add(item);
             }
-            Item other = ItemManager.Instance.GenerateItemNetwork(RunicBowManager.RunicBowID);
+            Item other = Host.Generate(RunicBowID);
             other.name = "Runic Bow";
             string output = Host.Output(() => Host.Step(0.02f));
             items.ForEach(item => Assert.Equal(item.ToShortString(), item.name));
@@ -96,7 +97,7 @@ namespace RunicBow.Tests
                 shape.shapeType = ParticleSystemShapeType.MeshRenderer;
                 shape.meshRenderer = mesh;
             }
-            visual.AddImbueFX(stack, (Weapon)ItemManager.Instance.GenerateItemNetwork(2200000));
+            visual.AddImbueFX(stack, (Weapon)Host.Generate(2200000));
             Assert.Equal(ParticleSystemShapeType.MeshRenderer, fx[0].shape.shapeType);
             Assert.False(fx[0].isPlaying);
 
@@ -104,7 +105,7 @@ namespace RunicBow.Tests
             {
                 for (int i = 0; i < 4; i++)
                 {
-                    visual.AddImbueFX(stack, (Weapon)ItemManager.Instance.GenerateItemNetwork(RunicBowManager.RunicBowID));
+                    visual.AddImbueFX(stack, (Weapon)Host.Generate(RunicBowID));
                 }
             });
             foreach (ParticleSystem ps in fx)

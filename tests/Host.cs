@@ -45,9 +45,24 @@ namespace RunicBow.Tests
             return character;
         }
 
+        public static Item Prefab(int itemID)
+        {
+            return ResourcesPrefabManager.Instance.GetItemPrefab(itemID);
+        }
+
+        public static Item Generate(int itemID)
+        {
+            return ItemManager.Instance.GenerateItemNetwork(itemID);
+        }
+
+        public static bool InWorld(Item item)
+        {
+            return ItemManager.Instance.WorldItems.ContainsKey(item.UID);
+        }
+
         public static Item Give(Character owner, int itemID, bool equip = true)
         {
-            Item item = ItemManager.Instance.GenerateItemNetwork(itemID);
+            Item item = Generate(itemID);
             owner.Inventory.TakeItem(item, equip);
             return item;
         }

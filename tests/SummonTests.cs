@@ -2,6 +2,7 @@ using HarmonyLib;
 using SideLoader;
 using UnityEngine;
 using Xunit;
+using static RunicBow.RunicBowManager;
 
 namespace RunicBow.Tests
 {
@@ -16,7 +17,7 @@ namespace RunicBow.Tests
         {
             Character player = Host.Character();
             player.StatusEffectMngr.AddStatusEffect(ResourcesPrefabManager.Instance.GetStatusEffectPrefab("RunicBow"), player, null);
-            bow = Host.Give(player, RunicBowManager.RunicBowID);
+            bow = Host.Give(player, RunicBowID);
             return player;
         }
 
@@ -31,13 +32,13 @@ namespace RunicBow.Tests
                 summon.FreeSummon(true);
                 summon.FreeSummon(true);
             });
-            Assert.Contains(bow.UID, ItemManager.Instance.WorldItems.Keys);
+            Assert.True(Host.InWorld(bow));
             Assert.True(Traverse.Create(summon).Field<bool>("m_unsummonWanted").Value);
             Assert.Single(output.Split('\n'), l => l.Contains("Runic Bow expired mid-draw - held until the draw ends."));
 
             player.AttackReleased();
             output = Host.Output(() => summon.FreeSummon(true));
-            Assert.DoesNotContain(bow.UID, ItemManager.Instance.WorldItems.Keys);
+            Assert.False(Host.InWorld(bow));
             Assert.Contains("Runic Bow expired after the draw ended.", output);
             Assert.Null(player.StatusEffectMngr.GetStatusEffectOfName("RunicBow"));
         }
@@ -48,15 +49,15 @@ namespace RunicBow.Tests
             Character player = PlayerWithBowStatus(out Item bow);
             player.RangeSkillAim = true;
             bow.GetComponent<SummonedEquipment>().FreeSummon(true);
-            Assert.Contains(bow.UID, ItemManager.Instance.WorldItems.Keys);
+            Assert.True(Host.InWorld(bow));
 
             Item other = Host.Give(player, 2200000);
             other.gameObject.AddComponent<SummonedEquipment>().FreeSummon(true);
-            Assert.DoesNotContain(other.UID, ItemManager.Instance.WorldItems.Keys);
+            Assert.False(Host.InWorld(other));
             Assert.NotNull(player.StatusEffectMngr.GetStatusEffectOfName("RunicBow"));
 
             bow.GetComponent<SummonedEquipment>().FreeSummon(false);
-            Assert.DoesNotContain(bow.UID, ItemManager.Instance.WorldItems.Keys);
+            Assert.False(Host.InWorld(bow));
             Assert.Null(player.StatusEffectMngr.GetStatusEffectOfName("RunicBow"));
         }
 
@@ -87,7 +88,7 @@ namespace RunicBow.Tests
         {
             foreach (Item item in new System.Collections.Generic.List<Item>(ItemManager.Instance.WorldItems.Values))
             {
-                if (item.ItemID == RunicBowManager.RunicBowID)
+                if (item.ItemID == RunicBowID)
                 {
                     ItemManager.Instance.DestroyItem(item.UID);
                 }
@@ -111,7 +112,7 @@ namespace RunicBow.Tests
             Assert.Contains("[Message:Runic Bow] Cleared an orphaned Runic Bow status", output);
 
             player.StatusEffectMngr.AddStatusEffect(bowStatus, player, null);
-            Item bow = ItemManager.Instance.GenerateItemNetwork(RunicBowManager.RunicBowID);
+            Item bow = Host.Generate(RunicBowID);
             SL.ResumeGameplay();
             Host.Step(0.5f);
             Assert.NotNull(player.StatusEffectMngr.GetStatusEffectOfName("RunicBow"));
