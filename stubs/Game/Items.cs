@@ -5,12 +5,6 @@ using UnityEngine;
 
 public class Tag
 {
-    public Tag(string name)
-    {
-        TagName = name;
-    }
-
-    public string TagName { get; }
 }
 
 public class Item : MonoBehaviour

@@ -73,7 +73,7 @@ namespace SideLoader
         {
             if (!Tags.TryGetValue(name, out Tag tag))
             {
-                Tags[name] = tag = new Tag(name);
+                Tags[name] = tag = new Tag();
             }
             return tag;
         }

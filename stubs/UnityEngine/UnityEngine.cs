@@ -128,8 +128,6 @@ namespace UnityEngine
     {
         public GameObject gameObject { get; internal set; }
 
-        public Transform transform => gameObject.transform;
-
         public override string name
         {
             get { return gameObject.name; }
