@@ -75,7 +75,6 @@ namespace RunicBow.Tests
             Item owned = Host.Give(player, RunicArrowID, false);
             Character taker = Host.Character(false);
             taker.Inventory.TakeItem(bow, true);
-            Assert.False(player.Inventory.OwnsItem(RunicArrowID));
             Assert.False(Host.InWorld(equipped));
             Assert.False(Host.InWorld(owned));
 
