@@ -176,11 +176,11 @@ namespace UnityEngine
 
         internal static void StepFrame()
         {
-            foreach (Component component in Unstarted.ToList())
+            foreach (Component component in Unstarted.Where(c => !c || c.gameObject.activeSelf).ToList())
             {
-                if (component && component.gameObject.activeSelf)
+                Unstarted.Remove(component);
+                if (component)
                 {
-                    Unstarted.Remove(component);
                     AccessTools.Method(component.GetType(), "Start")?.Invoke(component, null);
                 }
             }
