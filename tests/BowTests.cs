@@ -103,7 +103,7 @@ namespace RunicBow.Tests
             loadout.ReduceShotAmount(true);
             Assert.Equal(1, first.RemainingAmount);
             Assert.Null(loaded.GetValue());
-            Assert.True(loadout.RemainingShots < 1);
+            Assert.Equal(0, loadout.RemainingShots);
 
             loaded.SetValue(first);
             loadout.ReduceShotAmount(false);
@@ -111,6 +111,18 @@ namespace RunicBow.Tests
             Assert.Equal(Item.SaveTypes.DeleteOnGameQuit, first.SaveType);
             Assert.Same(next, loaded.GetValue());
             Assert.Equal(new Item[] { next }, Traverse.Create(loadout).Field<List<Item>>("m_lastLoadedItems").Value);
+
+            PhotonNetwork.isMasterClient = false;
+            try
+            {
+                loadout.ReduceShotAmount(false);
+            }
+            finally
+            {
+                PhotonNetwork.isMasterClient = true;
+            }
+            Assert.Equal(0, next.RemainingAmount);
+            Assert.Empty(Traverse.Create(loadout).Field<List<Item>>("m_lastLoadedItems").Value);
         }
 
         [Fact]

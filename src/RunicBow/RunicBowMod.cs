@@ -674,7 +674,7 @@ namespace RunicBow
         }
 
         // The Runic Bow spends mana instead of ammunition; for other loadout
-        // items the ammunition reduction is done here before the original runs.
+        // items the ammunition reduction is done here in place of the original.
         [HarmonyPatch]
         public class WeaponLoadout_ReduceShotAmount
         {
@@ -721,7 +721,7 @@ namespace RunicBow
                         if (ammunition != null && __instance.Item.OwnerCharacter.IsLocalPlayer)
                         {
                             Global.RPCManager.SendSkillUseItem(ammunition.UID, 1);
-                            if (PhotonNetwork.isNonMasterClientInRoom && ammunition.RemainingAmount < 1)
+                            if (PhotonNetwork.isNonMasterClientInRoom && ammunition.RemainingAmount >= 1)
                             {
                                 --ammunition.RemainingAmount;
                             }
@@ -757,6 +757,7 @@ namespace RunicBow
                     {
                         __instance.DataSynced();
                     }
+                    return false;
                 }
                 return true;
             }

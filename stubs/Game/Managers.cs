@@ -18,9 +18,13 @@ public static class Global
 
 public class RPCManager
 {
+    // The master applies the use at once; a client's use goes to the master, which is not in this process.
     public void SendSkillUseItem(string _itemUID, int _quantity)
     {
-        ItemManager.Instance.WorldItems[_itemUID].RemainingAmount -= _quantity;
+        if (PhotonNetwork.isMasterClient)
+        {
+            ItemManager.Instance.WorldItems[_itemUID].RemainingAmount -= _quantity;
+        }
     }
 }
 
