@@ -98,16 +98,11 @@ namespace RunicBow.Tests
             Character other = Host.Character();
             Item otherBow = Host.Give(other, RunicBowID);
             Host.Give(other, RunicArrowID, false);
-            PhotonNetwork.isMasterClient = false;
-            try
+            Host.AsClient(() =>
             {
                 ItemManager.Instance.DestroyItem(otherBow.UID);
                 Host.Step(0.02f);
-            }
-            finally
-            {
-                PhotonNetwork.isMasterClient = true;
-            }
+            });
             Assert.True(other.Inventory.OwnsItem(RunicArrowID));
         }
 
@@ -122,16 +117,11 @@ namespace RunicBow.Tests
             Assert.False(Host.InWorld(arrow));
             Assert.Contains("[Runic Bow] (1/3) kept a Runic Arrow out of Character's pouch", output);
 
-            PhotonNetwork.isMasterClient = false;
-            try
+            Host.AsClient(() =>
             {
                 arrow = Host.Generate(RunicArrowID);
                 npc.Inventory.TakeItemToPouch(arrow);
-            }
-            finally
-            {
-                PhotonNetwork.isMasterClient = true;
-            }
+            });
             Assert.Empty(npc.Inventory.Pouch.Items);
             Assert.True(Host.InWorld(arrow));
 

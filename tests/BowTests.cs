@@ -110,19 +110,12 @@ namespace RunicBow.Tests
             Assert.Equal(0, first.RemainingAmount);
             Assert.Equal(Item.SaveTypes.DeleteOnGameQuit, first.SaveType);
             Assert.Same(next, loaded.GetValue());
-            Assert.Equal(new Item[] { next }, Traverse.Create(loadout).Field<List<Item>>("m_lastLoadedItems").Value);
+            List<Item> lastLoaded = Traverse.Create(loadout).Field<List<Item>>("m_lastLoadedItems").Value;
+            Assert.Equal(new Item[] { next }, lastLoaded);
 
-            PhotonNetwork.isMasterClient = false;
-            try
-            {
-                loadout.ReduceShotAmount(false);
-            }
-            finally
-            {
-                PhotonNetwork.isMasterClient = true;
-            }
+            Host.AsClient(() => loadout.ReduceShotAmount(false));
             Assert.Equal(0, next.RemainingAmount);
-            Assert.Empty(Traverse.Create(loadout).Field<List<Item>>("m_lastLoadedItems").Value);
+            Assert.Empty(lastLoaded);
         }
 
         [Fact]

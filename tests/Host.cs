@@ -82,5 +82,19 @@ namespace RunicBow.Tests
             }
             return output.ToString();
         }
+
+        // Runs the action as a client that is not the master, then restores the master.
+        public static void AsClient(Action action)
+        {
+            PhotonNetwork.isMasterClient = false;
+            try
+            {
+                action();
+            }
+            finally
+            {
+                PhotonNetwork.isMasterClient = true;
+            }
+        }
     }
 }
