@@ -1,6 +1,4 @@
 using System;
-using System.Linq;
-using System.Runtime.CompilerServices;
 using UnityEngine;
 using BepInEx;
 using BepInEx.Logging;
@@ -76,7 +74,7 @@ namespace RunicBow
         {
             try
             {
-                if (_item == null || _item.ItemID != -88001) return true;
+                if (_item == null || _item.ItemID != RunicBowManager.RunicArrowID) return true;
                 if (!___m_character || ___m_character.OwnerPlayerSys != null) return true; // only ever NPC fire
 
                 if (!PhotonNetwork.isNonMasterClientInRoom) ItemManager.Instance.DestroyItem(_item.UID);
@@ -108,7 +106,7 @@ namespace RunicBow
             try
             {
                 if (__instance == null || __0 == null || __1 == null) return;
-                if (__1.ItemID != -88000) return;
+                if (__1.ItemID != RunicBowManager.RunicBowID) return;
                 var fx = __0.ParticleSystems;
                 if (fx == null || fx.Length == 0) return;
                 var renderer = __instance.GetComponentInChildren<SkinnedMeshRenderer>(true);

@@ -270,7 +270,7 @@ namespace RunicBow
             fxPrefab.SetActive(true);
 
             Item runicBowPrefab = ResourcesPrefabManager.Instance.GetItemPrefab(RunicBowID);
-            StatusEffect runicBowStatusEffect = ResourcesPrefabManager.Instance.GetStatusEffectPrefab("RunicBow");
+            StatusEffect runicBowStatusEffect = ResourcesPrefabManager.Instance.GetStatusEffectPrefab(RunicBowStatusIdentifier);
             if (runicBowPrefab && runicBowStatusEffect)
             {
                 SummonedEquipment summonedEquipment = runicBowPrefab.GetComponent<SummonedEquipment>();
