@@ -517,7 +517,7 @@ namespace RunicBow
         }
 
         [HarmonyPatch(typeof(PlayerCharacterStats), "OnUpdateStats")]
-        public class PlayerStats_Update
+        public class PlayerCharacterStats_OnUpdateStats
         {
             [HarmonyFinalizer]
             public static Exception Finalizer(PlayerCharacterStats __instance)
@@ -777,9 +777,9 @@ namespace RunicBow
 
                 if (__instance.OwnerCharacter)
                 {
-                    if (__instance.OwnerCharacter.CurrentWeapon is ProjectileWeapon opw && IsRunicBow(opw))
+                    if (__instance.OwnerCharacter.CurrentWeapon is ProjectileWeapon bow && IsRunicBow(bow))
                     {
-                        __result = WeaponLoadout_CanBeLoaded.CanBeLoaded(opw);
+                        __result = WeaponLoadout_CanBeLoaded.CanBeLoaded(bow);
                         return false;
                     }
                 }
@@ -796,7 +796,7 @@ namespace RunicBow
             {
                 if (__instance.MainHand)
                 {
-                    if (__instance.OwnerCharacter.CurrentWeapon is ProjectileWeapon opw && IsRunicBow(opw))
+                    if (__instance.OwnerCharacter.CurrentWeapon is ProjectileWeapon bow && IsRunicBow(bow))
                     {
                         __result = true;
                         return false;
@@ -816,9 +816,9 @@ namespace RunicBow
             {
                 if (__instance.MainHand)
                 {
-                    if (_affectedCharacter.CurrentWeapon is ProjectileWeapon opw && IsRunicBow(opw))
+                    if (_affectedCharacter.CurrentWeapon is ProjectileWeapon bow && IsRunicBow(bow))
                     {
-                        WeaponLoadout_ReduceShotAmount.Prefix(opw.GetComponent<WeaponLoadout>(), __instance.DestroyOnEmpty);
+                        WeaponLoadout_ReduceShotAmount.Prefix(bow.GetComponent<WeaponLoadout>(), __instance.DestroyOnEmpty);
                         return false;
                     }
                 }
@@ -1014,12 +1014,12 @@ namespace RunicBow
                     return;
                 }
 
-                StatusEffect vanillaStatus =
+                StatusEffect bowStatus =
                     owner.StatusEffectMngr.GetStatusEffectOfName(
                         RunicBowManager.RunicBowStatusIdentifier);
-                if (vanillaStatus)
+                if (bowStatus)
                 {
-                    owner.StatusEffectMngr.CleanseStatusEffect(vanillaStatus);
+                    owner.StatusEffectMngr.CleanseStatusEffect(bowStatus);
                 }
             }
         }
