@@ -2,7 +2,6 @@ using System;
 using System.Reflection;
 using System.Collections;
 using System.Collections.Generic;
-using BepInEx;
 using UnityEngine;
 using HarmonyLib;
 using SideLoader;
