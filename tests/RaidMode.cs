@@ -1,4 +1,4 @@
-// The one class of the mod RaidMode that the Runic Bow guards against (job 2).
+// The one class of the mod RaidMode that the Runic Bow guards against.
 namespace RaidMode
 {
     public class CharacterEquipment_Update
